@@ -1,5 +1,3 @@
-using Index.Windows.ApiContracts;
-
 namespace Index.Windows.Core;
 
 /// <summary>

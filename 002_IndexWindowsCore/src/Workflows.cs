@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Index.Windows.ApiContracts;
 
 namespace Index.Windows.Core;
 
