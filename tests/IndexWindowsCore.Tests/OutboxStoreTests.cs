@@ -11,19 +11,19 @@ public sealed class OutboxStoreTests : IDisposable
 
     public void Dispose() => Directory.Delete(root, recursive: true);
 
-    internal static StagedCapture Staged(DateTimeOffset queuedAt, string? screenshotPath = null) => new(
+    internal static StagedCapture Staged(DateTimeOffset queuedAt, string title = "notes.txt - Notepad") => new(
         CaptureEnvelope.Create(
             Guid.NewGuid(),
             SourceKinds.ScreenContext,
-            new CaptureOrigin("windows", CaptureMechanisms.DoubleControl, Guid.NewGuid(), "1.0.0", "notepad", null, "notes.txt - Notepad"),
+            new CaptureOrigin("windows", CaptureMechanisms.DoubleControl, Guid.NewGuid(), "1.0.0", "notepad", null, title),
             null,
-            "notes.txt - Notepad",
+            title,
             null,
             null,
             null,
-            screenshotPath is not null),
-        screenshotPath,
-        screenshotPath is null ? null : Guid.NewGuid(),
+            false),
+        null,
+        null,
         queuedAt);
 
     [Fact]
