@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using IndexWindows;
-using IndexWindows.Sites;
 using Forms = System.Windows.Forms;
 
 public partial class App : Application

@@ -252,6 +252,39 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
     public Task SignInWithGoogleAsync() => BeginOAuthAsync("google");
     public Task SignInWithAppleAsync() => BeginOAuthAsync("apple");
 
+    /// <summary>
+    /// Signs in, or creates the account. A sign-up that returns no session still needs its email
+    /// confirmed, so the user is asked to confirm and then sign in.
+    /// </summary>
+    public async Task AuthenticateWithEmailAsync(string email, string password, bool createAccount)
+    {
+        if (IsAuthenticating) return;
+        AuthNotice = string.Empty;
+        string? normalizedEmail = NormalizeEmail(email);
+        if (normalizedEmail is null)
+        {
+            AuthError = "Enter a valid email address.";
+            return;
+        }
+        IsAuthenticating = true;
+        AuthError = string.Empty;
+        try
+        {
+            SupabaseSession? authenticatedSession = createAccount
+                ? await auth.SignUpWithPasswordAsync(normalizedEmail, password, IndexEnvironment.OAuthCallbackUrl, lifetime.Token)
+                : await auth.SignInWithPasswordAsync(normalizedEmail, password, lifetime.Token);
+            if (authenticatedSession is not null) await CompleteAuthenticationAsync(authenticatedSession);
+            else AuthNotice = "Check your email to confirm your account, then sign in.";
+        }
+        catch (Exception error) when (error is IndexApiException or HttpRequestException or JsonException)
+        {
+            AuthError = createAccount
+                ? "Account creation did not complete. Please try again."
+                : "Sign in did not complete. Check your email and password.";
+        }
+        finally { IsAuthenticating = false; }
+    }
+
     public async Task HandleAuthCallbackAsync(string value)
     {
         // Only URIs matching the configured callback are handled: scheme and host compared

@@ -30,14 +30,14 @@ internal sealed class QuickCaptureController : IDisposable
 
     private void HandleAction(CoreTake.CtrlTapAction action)
     {
-        if (action == CoreTake.CtrlTapAction.CaptureWithComposer)
+        if (action == CoreTake.CtrlTapAction.Capture)
         {
             _ = CaptureAsync("double_control", true);
             return;
         }
 
         // Annotation needs a capture from this session. Without one, the gesture is ignored.
-        if (action == CoreTake.CtrlTapAction.AnnotateLastCapture && lastCaptureId.HasValue)
+        if (action == CoreTake.CtrlTapAction.UpgradeToComposer && lastCaptureId.HasValue)
         {
             composerCaptureId = lastCaptureId;
             // The id is copied so a later capture changing lastCaptureId cannot redirect this
@@ -90,14 +90,14 @@ internal sealed class QuickCaptureController : IDisposable
             return;
         }
         var enqueueState = await model.EnqueueCaptureAsync(attempt.Staged, !allowComposer);
-        if (enqueueState == CaptureSaveState.Unknown)
+        if (enqueueState == CaptureSaveState.Failed)
         {
             overlay.ShowFailure(attempt.FailureMessage ?? "Couldn’t save this capture");
             return;
         }
         if (!allowComposer)
         {
-            if (enqueueState == CaptureSaveState.Synced) overlay.ShowConfirmation("Added to Index");
+            if (enqueueState == CaptureSaveState.UploadedAndRefreshed) overlay.ShowConfirmation("Added to Index");
             else overlay.ShowQueued();
             return;
         }
