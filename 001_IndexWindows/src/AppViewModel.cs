@@ -345,6 +345,8 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
                 api.ListConversationsAsync(token, lifetime.Token);
             // Both lists load in parallel. If either fails, neither collection is replaced.
             await Task.WhenAll(itemTask, conversationTask);
+            // Taken first: replacing Items clears the list's selection, which is bound to SelectedItem.
+            Guid? selectedItemId = SelectedItem?.Id;
             ReplaceCollection(Items, itemTask.Result);
             // Replacing Conversations yields new instances, so the selection is captured by id
             // first and found again afterwards. If it no longer exists, the selection becomes
@@ -359,8 +361,8 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
             suppressConversationLoad = false;
             // Re-points to the fresh instance, which also resets the edit fields from server
             // values. Becomes null if the item is gone.
-            if (SelectedItem is not null)
-                SelectedItem = Items.FirstOrDefault(value => value.Id == SelectedItem.Id);
+            if (selectedItemId is not null)
+                SelectedItem = Items.FirstOrDefault(value => value.Id == selectedItemId);
             StatusMessage = "Index is ready";
             OnPropertyChanged(nameof(SavedCountText));
             OnPropertyChanged(nameof(ChatSubtitle));

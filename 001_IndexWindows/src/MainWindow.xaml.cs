@@ -140,8 +140,8 @@ public partial class MainWindow : Window
 
     private void CitationClicked(object sender, RoutedEventArgs eventArgs)
     {
-        // Tag binds to Id. If Id is not a Guid, the click does nothing. Citations also switch to
-        // the Memories view, while relationships stay in it.
+        // Tag binds to ItemId. A citation without one does nothing. Citations also switch to the
+        // Memories view, while relationships stay in it.
         if (sender is Button { Tag: Guid id })
         {
             model.SelectItem(id);
