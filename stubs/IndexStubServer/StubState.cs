@@ -24,12 +24,15 @@ internal sealed class StubState
     public void Remove(StubUser user)
     {
         Users.Remove(user);
-        foreach (var token in AccessTokens.Where(pair => pair.Value.User == user).Select(pair => pair.Key).ToArray())
-            AccessTokens.Remove(token);
-        foreach (var token in RefreshTokens.Where(pair => pair.Value == user).Select(pair => pair.Key).ToArray())
-            RefreshTokens.Remove(token);
-        foreach (var code in AuthCodes.Where(pair => pair.Value.User == user).Select(pair => pair.Key).ToArray())
-            AuthCodes.Remove(code);
+        Drop(AccessTokens, session => session.User == user);
+        Drop(RefreshTokens, owner => owner == user);
+        Drop(AuthCodes, grant => grant.User == user);
+
+        static void Drop<T>(Dictionary<string, T> map, Func<T, bool> owned)
+        {
+            foreach (var key in map.Where(pair => owned(pair.Value)).Select(pair => pair.Key).ToArray())
+                map.Remove(key);
+        }
     }
 }
 
