@@ -49,7 +49,6 @@ internal sealed class QuickCaptureOverlayController
             // Closed from its title bar, the window can't be shown again, so the next call builds another.
             composer.Closed += (_, _) => composer = null;
         }
-        composer.SetBusy(false);
         composer.ResetAndFocus();
     }
 
