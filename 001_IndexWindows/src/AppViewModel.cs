@@ -324,7 +324,7 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
             pendingOAuth = null;
             await CompleteAuthenticationAsync(authenticatedSession);
         }
-        catch (Exception error) when (error is IndexApiException or InvalidOperationException or JsonException)
+        catch (Exception error) when (error is IndexApiException or HttpRequestException or InvalidOperationException or JsonException)
         {
             IsAuthenticating = false;
             AuthError = "Sign in did not complete. Please try again.";
@@ -414,7 +414,9 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
         {
             if (await outbox.ReadAsync(id, lifetime.Token) is not null)
             {
-                await outbox.UpdateAnnotationAsync(id, annotation, lifetime.Token);
+                // A flush can upload and remove the capture between the read and the update.
+                try { await outbox.UpdateAnnotationAsync(id, annotation, lifetime.Token); }
+                catch (FileNotFoundException) { return CaptureSaveState.Failed; }
                 return await FlushOutboxAsync()
                     ? CaptureSaveState.UploadedAndRefreshed
                     : CaptureSaveState.SavedLocally;
@@ -453,7 +455,7 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
                     await outbox.RemoveAsync(capture.Capture.ClientCaptureId);
                     flushedAny = true;
                 }
-                catch (Exception error) when (error is IndexApiException or HttpRequestException or IOException)
+                catch (Exception error) when (error is IndexApiException or HttpRequestException or IOException or TaskCanceledException)
                 {
                     if (!HandlePremiumRequired(error))
                     {
@@ -470,7 +472,8 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
             }
             return true;
         }
-        finally { flushGate.Release(); }
+        // After Dispose the gate is gone and every waiter has stopped with cancellation.
+        finally { if (!lifetime.IsCancellationRequested) flushGate.Release(); }
     }
 
     public void StartNewConversation()
@@ -569,23 +572,22 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
     public async Task StopChatAsync()
     {
         // The local stream is cancelled first. The server is then asked to stop, and only
-        // IndexApiException from that call is ignored.
+        // IndexApiException and network errors from that call are ignored.
         chatCancellation?.Cancel();
         string? token = await AccessTokenAsync();
         if (token is not null && SelectedConversation is not null)
         {
             try { await api.CancelConversationAsync(SelectedConversation.Id, token, lifetime.Token); }
-            catch (IndexApiException) { }
+            catch (Exception error) when (error is IndexApiException or HttpRequestException) { }
         }
     }
 
     public async Task DeleteSelectedConversationAsync()
     {
-        if (SelectedConversation is null) return;
+        // Captured before the awaits because the selection can change during the calls.
+        if (SelectedConversation is not BrainConversation conversation) return;
         string? token = await AccessTokenAsync();
         if (token is null) return;
-        // Captured before the await because the selection can change during the call.
-        BrainConversation conversation = SelectedConversation;
         await api.DeleteConversationAsync(conversation.Id, token, lifetime.Token);
         Conversations.Remove(conversation);
         StartNewConversation();
@@ -596,21 +598,22 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
     {
         // Blank titles are never sent. The title is trimmed, while annotation and content go as
         // typed.
-        if (SelectedItem is null || string.IsNullOrWhiteSpace(EditTitle)) return;
+        if (SelectedItem is not BrainItem item || string.IsNullOrWhiteSpace(EditTitle)) return;
         string? token = await AccessTokenAsync();
         if (token is null) return;
         try
         {
             BrainItem updated = await api.UpdateItemAsync(
-                SelectedItem.Id, EditTitle.Trim(), EditAnnotation, EditContent, token, lifetime.Token);
+                item.Id, EditTitle.Trim(), EditAnnotation, EditContent, token, lifetime.Token);
             // Replaced in place to keep list position. If the item is no longer in Items, only the
-            // selection updates.
-            int index = Items.IndexOf(SelectedItem);
+            // selection updates, and only while the user has not picked another item meanwhile.
+            bool stillSelected = SelectedItem == item;
+            int index = Items.IndexOf(item);
             if (index >= 0) Items[index] = updated;
-            SelectedItem = updated;
+            if (stillSelected) SelectedItem = updated;
             ShowToast("Saved changes");
         }
-        catch (IndexApiException error)
+        catch (Exception error) when (error is IndexApiException or HttpRequestException)
         {
             if (!HandlePremiumRequired(error)) ShowToast("Could not save changes");
         }
@@ -631,7 +634,7 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
             OnPropertyChanged(nameof(ChatSubtitle));
             ShowToast("Deleted from Index");
         }
-        catch (IndexApiException error)
+        catch (Exception error) when (error is IndexApiException or HttpRequestException)
         {
             if (!HandlePremiumRequired(error)) ShowToast("Could not delete this item");
         }
@@ -658,7 +661,7 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
             FeedbackStatus = "Thank you — your feedback was sent.";
             ShowToast("Feedback sent");
         }
-        catch (IndexApiException)
+        catch (Exception error) when (error is IndexApiException or HttpRequestException)
         {
             FeedbackStatus = "Could not send feedback. Please try again.";
         }
@@ -733,7 +736,7 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
             Process.Start(new ProcessStartInfo(pendingOAuth.AuthorizationUri.ToString())
             { UseShellExecute = true });
         }
-        catch (InvalidOperationException)
+        catch (Exception error) when (error is InvalidOperationException or Win32Exception)
         {
             IsAuthenticating = false;
             AuthError = "Index could not open your browser.";
@@ -837,7 +840,7 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
                 ChatMessages.Add(line);
             }
         }
-        catch (IndexApiException) { ShowToast("Could not load this chat"); }
+        catch (Exception error) when (error is IndexApiException or HttpRequestException) { ShowToast("Could not load this chat"); }
     }
 
     private async Task<string?> AccessTokenAsync()
@@ -864,7 +867,7 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
             }
             return session.AccessToken;
         }
-        finally { sessionGate.Release(); }
+        finally { if (!lifetime.IsCancellationRequested) sessionGate.Release(); }
     }
 
     /// <summary>
@@ -942,8 +945,12 @@ internal sealed class AppViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    private static void OpenUri(Uri uri)
-        => Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
+    private void OpenUri(Uri uri)
+    {
+        // With no handler for the link, the shell raises a Win32 error.
+        try { Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true }); }
+        catch (Win32Exception) { ShowToast("Index could not open that link"); }
+    }
 
     private void NotifyAccessProperties()
     {

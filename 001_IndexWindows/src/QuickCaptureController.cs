@@ -86,12 +86,14 @@ internal sealed class QuickCaptureController : IDisposable
 
         if (attempt.Staged is null)
         {
+            if (lastCaptureId == captureId) lastCaptureId = null;
             overlay.ShowFailure(attempt.FailureMessage ?? "Couldn’t save this capture");
             return;
         }
         var enqueueState = await model.EnqueueCaptureAsync(attempt.Staged, !allowComposer);
         if (enqueueState == CaptureSaveState.Failed)
         {
+            if (lastCaptureId == captureId) lastCaptureId = null;
             overlay.ShowFailure(attempt.FailureMessage ?? "Couldn’t save this capture");
             return;
         }
