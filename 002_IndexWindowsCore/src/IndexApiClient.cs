@@ -262,8 +262,8 @@ public sealed class IndexApiClient
 
     /// <summary>
     /// Uses the server's error.message when the body is JSON of that shape, otherwise a generic
-    /// message. Only JsonException is swallowed; a non-object root would make TryGetProperty throw
-    /// InvalidOperationException instead.
+    /// message. A body of another shape, such as a non-object root or a string error, makes the
+    /// JSON calls throw InvalidOperationException, which also falls back to the generic message.
     /// </summary>
     private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
@@ -277,7 +277,7 @@ public sealed class IndexApiClient
                 message = value.GetString() ?? message;
             }
         }
-        catch (JsonException)
+        catch (Exception error) when (error is JsonException or InvalidOperationException)
         {
         }
         throw new IndexApiException(message, (int)response.StatusCode);

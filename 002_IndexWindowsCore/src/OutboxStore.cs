@@ -8,6 +8,11 @@ public sealed class OutboxStore
 {
     private readonly string rootDirectory;
     private readonly SemaphoreSlim gate = new(1, 1);
+    /// <summary>
+    /// Held across a note's read and rewrite and across a removal, so a capture removed after its
+    /// upload is never written back and sent again.
+    /// </summary>
+    private readonly SemaphoreSlim removalGate = new(1, 1);
 
     public OutboxStore(string rootDirectory)
     {
@@ -61,17 +66,25 @@ public sealed class OutboxStore
     /// </summary>
     public async Task UpdateAnnotationAsync(Guid captureId, string annotation, CancellationToken cancellationToken = default)
     {
-        var current = await ReadAsync(captureId, cancellationToken).ConfigureAwait(false)
-            ?? throw new FileNotFoundException("The queued capture was not found.");
-        var updated = current with
+        await removalGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            Capture = current.Capture with
+            var current = await ReadAsync(captureId, cancellationToken).ConfigureAwait(false)
+                ?? throw new FileNotFoundException("The queued capture was not found.");
+            var updated = current with
             {
-                Annotation = annotation,
-                Origin = current.Capture.Origin with { Mechanism = CaptureMechanisms.TripleControl },
-            },
-        };
-        await EnqueueAsync(updated, cancellationToken).ConfigureAwait(false);
+                Capture = current.Capture with
+                {
+                    Annotation = annotation,
+                    Origin = current.Capture.Origin with { Mechanism = CaptureMechanisms.TripleControl },
+                },
+            };
+            await EnqueueAsync(updated, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            removalGate.Release();
+        }
     }
 
     public async Task<StagedCapture?> ReadAsync(Guid captureId, CancellationToken cancellationToken = default)
@@ -106,12 +119,19 @@ public sealed class OutboxStore
         return pending.OrderBy(item => item.QueuedAt).ToArray();
     }
 
-    public Task RemoveAsync(Guid captureId)
+    public async Task RemoveAsync(Guid captureId)
     {
         var directory = CaptureDirectory(captureId);
-        // Deleting recursively also removes any asset files stored beside the payload.
-        if (Directory.Exists(directory)) Directory.Delete(directory, recursive: true);
-        return Task.CompletedTask;
+        await removalGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            // Deleting recursively also removes any asset files stored beside the payload.
+            if (Directory.Exists(directory)) Directory.Delete(directory, recursive: true);
+        }
+        finally
+        {
+            removalGate.Release();
+        }
     }
 
     public string AssetPath(Guid captureId, string filename)
