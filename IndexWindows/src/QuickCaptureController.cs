@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows;
-using CoreTake = Index.Windows.Core;
+using Core = Index.Windows.Core;
 
 namespace Index.Windows;
 
@@ -26,18 +26,18 @@ internal sealed class QuickCaptureController : IDisposable
 
     public void Start() => UpdateMonitor();
 
-    public void CaptureNow() => _ = CaptureAsync("global_shortcut", false);
+    public void CaptureNow() => _ = CaptureAsync(Core.CaptureMechanisms.GlobalShortcut, false);
 
-    private void HandleAction(CoreTake.CtrlTapAction action)
+    private void HandleAction(Core.CtrlTapAction action)
     {
-        if (action == CoreTake.CtrlTapAction.Capture)
+        if (action == Core.CtrlTapAction.Capture)
         {
-            _ = CaptureAsync("double_control", true);
+            _ = CaptureAsync(Core.CaptureMechanisms.DoubleControl, true);
             return;
         }
 
         // Annotation needs a capture from this session. Without one, the gesture is ignored.
-        if (action == CoreTake.CtrlTapAction.UpgradeToComposer && lastCaptureId.HasValue)
+        if (action == Core.CtrlTapAction.UpgradeToComposer && lastCaptureId.HasValue)
         {
             composerCaptureId = lastCaptureId;
             // The id is copied so a later capture changing lastCaptureId cannot redirect this
