@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Index.Windows.Core;
 
 public enum CtrlTapAction
